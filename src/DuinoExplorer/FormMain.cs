@@ -358,7 +358,7 @@ namespace DuinoClient
             treeView.Nodes.Clear();
             string path = pathSelect.Text;
             bool remote = reader.IsRemotePath(path);
-            char seps = remote ? '/' : '\\';
+            char seps = remote ? '/' : Path.DirectorySeparatorChar;
             treeView.PathSeparator = seps.ToString();
 
             if (!remote && path.Length <= 3)
