@@ -40,7 +40,7 @@ namespace DuinoClient
             this.uclient.DataReceived += new DataReceivedHandler(DataReceived);
             this.uclient.Start();
 
-            uclient.SendTo("255.255.255.255", 8221, new byte[1]);
+            uclient.SendTo(Settings.Default.BroadcastAddress, 8221, new byte[1]);
         }
 
         void listView_SelectedIndexChanged(object sender, EventArgs e)
@@ -96,7 +96,7 @@ namespace DuinoClient
 
         private void timer_Tick(object sender, EventArgs e)
         {
-            uclient.SendTo("255.255.255.255", 8221, new byte[1]);
+            uclient.SendTo(Settings.Default.BroadcastAddress, 8221, new byte[1]);
             if (timer != null)
             {
                 if (--tickCount <= 0)

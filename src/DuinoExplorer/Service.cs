@@ -19,7 +19,7 @@ namespace DuinoClient {
 
 		private HttpClient client;
 
-		public const string ServerPath = "http://192.168.2.44:8221/";
+		public static readonly string ServerPath = HttpExplorer.Properties.Settings.Default.ServerPath;
 
 		public static string[] DefaultPathes = new string[] { @"C:\", Environment.GetFolderPath(Environment.SpecialFolder.Personal) + '\\', ServerPath };
 
