@@ -433,7 +433,9 @@ namespace DuinoClient
         {
             if (e.KeyCode == Keys.Delete && pathSelect.DroppedDown)
             {
+                _skipReload = true;
                 pathSelect.Items.RemoveAt(pathSelect.SelectedIndex);
+                _skipReload = false;
                 e.Handled = true;
                 pathSelect.DroppedDown = false;
                 if (pathSelect.SelectedIndex >= pathSelect.Items.Count)

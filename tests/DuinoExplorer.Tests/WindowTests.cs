@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using DuinoClient;
 using Xunit;
@@ -33,12 +34,20 @@ namespace DuinoExplorer.Tests {
 		}
 
 		[Fact]
-		public void ANewPathIsKeptForTheNextStart() {
+		public void TheHistoryKeepsANewPathAndLosesADeletedOne() {
 			string dir = Helpers.NewFolder();
 			Helpers.KeepingHistory(() => {
-				using (FormMain main = Helpers.OpenMain())
+				using (FormMain main = Helpers.OpenMain()) {
 					main.SetPath(dir);
-				Assert.Equal(dir, new FSReader().ReadHistory()[0]);
+					Assert.Equal(dir, new FSReader().ReadHistory()[0]);
+
+					// Delete on the open drop-down's entry, as the key press raises it
+					ComboBox pathBox = Helpers.Find<ComboBox>(main).Single();
+					pathBox.DroppedDown = true;
+					typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(pathBox, new object[] { new KeyEventArgs(Keys.Delete) });
+					Assert.DoesNotContain(dir, pathBox.Items.Cast<string>());
+					Assert.DoesNotContain(dir, new FSReader().ReadHistory());
+				}
 			});
 		}
 
