@@ -86,6 +86,12 @@ namespace DuinoExplorer.Tests {
 	}
 
 	public static class Helpers {
+		public static StringCollection Files(params string[] paths) {
+			StringCollection col = new StringCollection();
+			col.AddRange(paths);
+			return col;
+		}
+
 		public static string NewFolder(params string[] files) {
 			string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 			Directory.CreateDirectory(dir);

@@ -8,12 +8,6 @@ using Xunit;
 namespace DuinoExplorer.Tests {
 	[Collection("DuinoExplorer")]
 	public class LocalTests {
-		static StringCollection Files(params string[] paths) {
-			StringCollection col = new StringCollection();
-			col.AddRange(paths);
-			return col;
-		}
-
 		[Fact]
 		public void ListsAFolderWithNameDateAndSize() {
 			string dir = Helpers.NewFolder("abc.txt", "sub/x.txt");
@@ -40,7 +34,7 @@ namespace DuinoExplorer.Tests {
 		public void CopyHandsTheSelectionToTheClipboard() {
 			string dir = Helpers.NewFolder("a.txt", "sub/b.txt");
 			Reader reader = new Reader();
-			StringCollection files = Files(Path.Combine(dir, "a.txt"), Path.Combine(dir, "sub") + Path.DirectorySeparatorChar);
+			StringCollection files = Helpers.Files(Path.Combine(dir, "a.txt"), Path.Combine(dir, "sub") + Path.DirectorySeparatorChar);
 			reader.FS.DoCopy(files);
 			Assert.Same(files, reader.Clipboard);
 		}
@@ -50,7 +44,7 @@ namespace DuinoExplorer.Tests {
 			string from = Helpers.NewFolder("a.txt", "sub/deep/b.txt");
 			string to = Helpers.NewFolder();
 			Reader reader = new Reader();
-			reader.FS.DoPaste(to, Files(Path.Combine(from, "a.txt"), Path.Combine(from, "sub") + Path.DirectorySeparatorChar));
+			reader.FS.DoPaste(to, Helpers.Files(Path.Combine(from, "a.txt"), Path.Combine(from, "sub") + Path.DirectorySeparatorChar));
 			Assert.Equal(2, ((List<FileSystemItem>)reader.Result()).Count);
 
 			Assert.Equal("a.txt", File.ReadAllText(Path.Combine(to, "a.txt")));
@@ -62,7 +56,7 @@ namespace DuinoExplorer.Tests {
 			string from = Helpers.NewFolder("a.txt", "b.txt");
 			string to = Helpers.NewFolder("a.txt");
 			Reader reader = new Reader();
-			reader.FS.DoPaste(to, Files(Path.Combine(from, "a.txt"), Path.Combine(from, "b.txt")));
+			reader.FS.DoPaste(to, Helpers.Files(Path.Combine(from, "a.txt"), Path.Combine(from, "b.txt")));
 			Assert.IsType<IOException>(reader.Error());
 			Assert.True(File.Exists(Path.Combine(to, "b.txt")));
 		}
@@ -71,7 +65,7 @@ namespace DuinoExplorer.Tests {
 		public void DeletesAFileAndAFolderWithContent() {
 			string dir = Helpers.NewFolder("a.txt", "sub/deep/b.txt", "keep.txt");
 			Reader reader = new Reader();
-			reader.FS.DoDelete(Files(Path.Combine(dir, "a.txt"), Path.Combine(dir, "sub") + Path.DirectorySeparatorChar));
+			reader.FS.DoDelete(Helpers.Files(Path.Combine(dir, "a.txt"), Path.Combine(dir, "sub") + Path.DirectorySeparatorChar));
 			reader.Result();
 			Assert.Equal(new[] { Path.Combine(dir, "keep.txt") }, Directory.GetFileSystemEntries(dir));
 		}

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -14,12 +13,6 @@ namespace DuinoExplorer.Tests {
 
 		public RemoteTests(Device device) {
 			sd = device.Folder;
-		}
-
-		static StringCollection Files(params string[] paths) {
-			StringCollection col = new StringCollection();
-			col.AddRange(paths);
-			return col;
 		}
 
 		[Fact]
@@ -53,7 +46,7 @@ namespace DuinoExplorer.Tests {
 			Helpers.Write(sd, "COPY/a.txt", "file a");
 			Helpers.Write(sd, "COPY/DIR/SUB/b.txt", "file b");
 			Reader reader = new Reader();
-			reader.FS.DoCopy(Files(FSReader.ServerPath + "COPY/a.txt", FSReader.ServerPath + "COPY/DIR/"));
+			reader.FS.DoCopy(Helpers.Files(FSReader.ServerPath + "COPY/a.txt", FSReader.ServerPath + "COPY/DIR/"));
 			Assert.Null(reader.Result());
 
 			Assert.Equal(new[] { "DIR", "a.txt" }, reader.Clipboard.Cast<string>().Select(Path.GetFileName).OrderBy(n => n, System.StringComparer.Ordinal));
@@ -66,7 +59,7 @@ namespace DuinoExplorer.Tests {
 		public void PastesAFileAndAFolderWithAnEmptySubfolderUp() {
 			string from = Helpers.NewFolder("up.txt", "FOLD/c.txt", "FOLD/EMPTY/");
 			Reader reader = new Reader();
-			reader.FS.DoPaste(FSReader.ServerPath + "PASTE", Files(Path.Combine(from, "up.txt"), Path.Combine(from, "FOLD")));
+			reader.FS.DoPaste(FSReader.ServerPath + "PASTE", Helpers.Files(Path.Combine(from, "up.txt"), Path.Combine(from, "FOLD")));
 			reader.Result();
 
 			Assert.Equal("up.txt", File.ReadAllText(Path.Combine(sd, "PASTE", "up.txt")));
@@ -81,7 +74,7 @@ namespace DuinoExplorer.Tests {
 			Helpers.Write(sd, "DEL/FULL/z.txt", "z");
 			Helpers.Write(sd, "DEL/keep.txt", "keep");
 			Reader reader = new Reader();
-			reader.FS.DoDelete(Files(FSReader.ServerPath + "DEL/x.txt", FSReader.ServerPath + "DEL/FULL/"));
+			reader.FS.DoDelete(Helpers.Files(FSReader.ServerPath + "DEL/x.txt", FSReader.ServerPath + "DEL/FULL/"));
 			reader.Result();
 			Assert.Equal(new[] { Path.Combine(sd, "DEL", "keep.txt") }, Directory.GetFileSystemEntries(Path.Combine(sd, "DEL")));
 		}
@@ -113,7 +106,7 @@ namespace DuinoExplorer.Tests {
 			Assert.False(rename.Data.Contains("Path"));
 
 			string from = Helpers.NewFolder("toolongname.txt");
-			reader.FS.DoPaste(FSReader.ServerPath + "BAD", Files(Path.Combine(from, "toolongname.txt")));
+			reader.FS.DoPaste(FSReader.ServerPath + "BAD", Helpers.Files(Path.Combine(from, "toolongname.txt")));
 			WebException upload = (WebException)reader.Error();
 			Assert.Equal((HttpStatusCode)422, ((HttpWebResponse)upload.Response).StatusCode);
 			Assert.Equal(FSReader.ServerPath + "BAD/toolongname.txt", upload.Data["Path"]);
