@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using DuinoClient;
@@ -9,12 +8,9 @@ namespace DuinoExplorer.Tests {
 	public class StartTests {
 		[Fact]
 		public void MainWindowOpensOnTheSecondPathOfTheList() {
-			using (FormMain main = new FormMain()) {
-				main.Show();
-				Application.DoEvents();
-				ComboBox pathBox = main.Controls.OfType<Control>().SelectMany(c => c.Controls.OfType<ComboBox>()).Single();
+			using (FormMain main = Helpers.OpenMain()) {
+				ComboBox pathBox = Helpers.Find<ComboBox>(main).Single();
 				Assert.Equal(((string)pathBox.Items[1]).TrimEnd('/', '\\'), pathBox.Text);
-				main.Close();
 			}
 		}
 	}
