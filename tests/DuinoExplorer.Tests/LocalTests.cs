@@ -24,7 +24,7 @@ namespace DuinoExplorer.Tests {
 		}
 
 		[Fact]
-		public void AMissingFolderReachesExceptionsWithAnEmptyResult() {
+		public void AMissingFolderReachesExceptions() {
 			Reader reader = new Reader();
 			reader.FS.GetDirInfo(Path.Combine(Helpers.NewFolder(), "gone"));
 			Assert.IsType<DirectoryNotFoundException>(reader.Error());
