@@ -80,7 +80,7 @@ namespace DuinoClient
             this.Controls.Add(statusBar);
 
             this.ResumeLayout(false);
-            pathSelect.SelectedIndex = 1;
+            pathSelect.SelectedIndex = Math.Min(1, pathSelect.Items.Count - 1);
         }
 
         private Control createFileView(System.ComponentModel.ComponentResourceManager resources)
@@ -431,7 +431,7 @@ namespace DuinoClient
 
         private void pathSelect_KeyDown(object sender, KeyEventArgs e)
         {
-            if (e.KeyCode == Keys.Delete && pathSelect.DroppedDown)
+            if (e.KeyCode == Keys.Delete && pathSelect.DroppedDown && pathSelect.SelectedIndex >= 0)
             {
                 _skipReload = true;
                 pathSelect.Items.RemoveAt(pathSelect.SelectedIndex);
@@ -517,10 +517,10 @@ namespace DuinoClient
         //NewFolder and Rename
         private void listView_AfterLabelEdit(object sender, LabelEditEventArgs e)
         {
-            if (newItem != null && listView.Items[e.Item] != newItem)
+            if (newItem != null && listView.Items[e.Item] != newItem && e.Label != null)
                 newItem = null;
 
-            if (newItem != null) InsertNewFolder(e);
+            if (newItem != null && listView.Items[e.Item] == newItem) InsertNewFolder(e);
             else
             {
                 e.CancelEdit = true;
@@ -725,7 +725,7 @@ namespace DuinoClient
             _newName = RenameDialog.GetGuess(this, _newName);
             if (!string.IsNullOrWhiteSpace(_newName))
             {
-                if (listView.SelectedItems.Count == 1)
+                if (newItem == null && listView.SelectedItems.Count == 1)
                 {
                     var path = treeView.SelectedNode.FullPath + treeView.PathSeparator + listView.SelectedItems[0].Text;
                     reader.Result = RenameResultHandle;

@@ -135,6 +135,7 @@ namespace DuinoClient {
 				} else
 					client.DownloadStringAsync(new Uri(pathSelect.Text));
 			} catch (Exception exc) {
+				EndWait();
 				HandleExceptions(exc);
 			}
 		}

@@ -7,6 +7,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using DuinoClient;
@@ -127,7 +128,7 @@ namespace DuinoExplorer.Tests {
 			}
 		}
 
-		/// Runs the action and answers each dialog that it opens with OK; returns the dialogs' titles.
+		/// Runs the action and answers each dialog that it opens with its Apply button, or else OK; returns the dialogs' titles.
 		public static List<string> Dialogs(Action action) {
 			List<string> titles = new List<string>();
 			List<Form> before = Application.OpenForms.Cast<Form>().ToList();
@@ -135,7 +136,11 @@ namespace DuinoExplorer.Tests {
 				timer.Tick += (s, e) => {
 					foreach (Form dialog in Application.OpenForms.Cast<Form>().Except(before).Where(f => f.Modal).ToList()) {
 						titles.Add(dialog.Text);
-						dialog.DialogResult = DialogResult.OK;
+						Button apply = Find<Button>(dialog).FirstOrDefault(b => b.Text == "Apply");
+						if (apply != null)
+							apply.PerformClick();
+						else
+							dialog.DialogResult = DialogResult.OK;
 					}
 				};
 				timer.Start();
@@ -154,6 +159,11 @@ namespace DuinoExplorer.Tests {
 			IEnumerable<ToolStripItem> items = Find<ToolStrip>(main).Single(t => !(t is StatusStrip)).Items.Cast<ToolStripItem>();
 			return items.Concat(items.OfType<ToolStripDropDownButton>().SelectMany(d => d.DropDownItems.Cast<ToolStripItem>()))
 				.First(i => i.Text == text);
+		}
+
+		/// Raises the key press on the control, as the keyboard does.
+		public static void Press(Control control, Keys key) {
+			typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { new KeyEventArgs(key) });
 		}
 
 		/// Runs the test and puts the path history back as it was.

@@ -1,8 +1,10 @@
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using DuinoClient;
 using Xunit;
 
@@ -68,6 +70,22 @@ namespace DuinoExplorer.Tests {
 		}
 
 		[Fact]
+		public void AFolderPasteThatFailsOnALocalFileLeavesTheNextDeleteWorking() {
+			string from = Helpers.NewFolder("FOLD/");
+			// a link to nothing: listed in the folder, but not readable
+			Process.Start("ln", "-s missing " + Path.Combine(from, "FOLD", "LINK.TXT")).WaitForExit();
+			Helpers.Write(sd, "FAIL/x.txt", "x");
+			Reader reader = new Reader();
+			reader.FS.DoPaste(FSReader.ServerPath + "FAIL", Helpers.Files(Path.Combine(from, "FOLD")));
+			Assert.IsType<FileNotFoundException>(reader.Error());
+			Assert.Null(reader.Result());
+
+			reader.FS.DoDelete(Helpers.Files(FSReader.ServerPath + "FAIL/x.txt"));
+			reader.Result();
+			Assert.False(File.Exists(Path.Combine(sd, "FAIL", "x.txt")));
+		}
+
+		[Fact]
 		public void DeletesAFileAndAFolderWithContent() {
 			Helpers.Write(sd, "DEL/x.txt", "x");
 			Helpers.Write(sd, "DEL/FULL/SUB/y.txt", "y");
@@ -85,6 +103,25 @@ namespace DuinoExplorer.Tests {
 			reader.FS.InsertNewFolder(FSReader.ServerPath + "NEW/FOLDER");
 			Assert.Equal(FSReader.ServerPath + "NEW/FOLDER", reader.Result());
 			Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(sd, "NEW", "FOLDER")));
+		}
+
+		[Fact]
+		public void ANewFolderWhoseHelperFileIsNotDeletedReachesExceptions() {
+			// a device that takes the PUT of the new folder's helper file and refuses its DELETE
+			HttpListener device = new HttpListener();
+			device.Prefixes.Add("http://127.0.0.1:8222/");
+			device.Start();
+			new Thread(() => {
+				foreach (int status in new[] { 200, 500 }) {
+					HttpListenerContext context = device.GetContext();
+					context.Response.StatusCode = status;
+					context.Response.Close();
+				}
+			}) { IsBackground = true }.Start();
+			Reader reader = new Reader();
+			reader.FS.InsertNewFolder("http://127.0.0.1:8222/NEW");
+			Assert.Equal(HttpStatusCode.InternalServerError, ((HttpWebResponse)((WebException)reader.Error()).Response).StatusCode);
+			device.Stop();
 		}
 
 		[Fact]

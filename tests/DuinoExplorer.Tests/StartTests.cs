@@ -13,5 +13,15 @@ namespace DuinoExplorer.Tests {
 				Assert.Equal(((string)pathBox.Items[1]).TrimEnd('/', '\\'), pathBox.Text);
 			}
 		}
+
+		[Fact]
+		public void WithAHistoryOfOnePathTheWindowOpensOnIt() {
+			string dir = Helpers.NewFolder();
+			Helpers.KeepingHistory(() => {
+				new FSReader().SaveHistory(new[] { dir });
+				using (FormMain main = Helpers.OpenMain())
+					Assert.Equal(dir, Helpers.Find<ComboBox>(main).Single().Text);
+			});
+		}
 	}
 }

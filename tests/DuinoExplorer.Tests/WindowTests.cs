@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using DuinoClient;
 using Xunit;
@@ -44,9 +43,39 @@ namespace DuinoExplorer.Tests {
 					// Delete on the open drop-down's entry, as the key press raises it
 					ComboBox pathBox = Helpers.Find<ComboBox>(main).Single();
 					pathBox.DroppedDown = true;
-					typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(pathBox, new object[] { new KeyEventArgs(Keys.Delete) });
+					Helpers.Press(pathBox, Keys.Delete);
 					Assert.DoesNotContain(dir, pathBox.Items.Cast<string>());
 					Assert.DoesNotContain(dir, new FSReader().ReadHistory());
+
+					// and again, now that no entry is selected
+					int left = pathBox.Items.Count;
+					Helpers.Press(pathBox, Keys.Delete);
+					Assert.Equal(left, pathBox.Items.Count);
+				}
+			});
+		}
+
+		[Fact]
+		public void ANewFolderWithALongNameIsMadeUnderTheGuessedName() {
+			Helpers.Write(sd, "GUESS/KEEP.TXT", "keep");
+			Helpers.KeepingHistory(() => {
+				using (FormMain main = Helpers.OpenMain()) {
+					main.SetPath(FSReader.ServerPath + "GUESS");
+					ListView list = Helpers.Find<ListView>(main).Single();
+					Helpers.WaitFor(() => list.Items.Count == 1);
+					// with an existing item selected, and its name open for editing, as after a second click on it
+					list.Items[0].Selected = true;
+					list.Items[0].BeginEdit();
+					Assert.Equal(new[] { "Rename" }, Helpers.Dialogs(() => {
+						Helpers.MenuItem(main, "New Folder").PerformClick();
+						// the label edit's name box, which has the focus
+						TextBox name = (TextBox)((ContainerControl)main.ActiveControl).ActiveControl;
+						name.Text = "longfolder";
+						Helpers.Press(name, Keys.Return);
+						Helpers.WaitFor(() => list.Items.Cast<ListViewItem>().Any(i => i.Text == "LONGFO~1"));
+					}));
+					Assert.True(Directory.Exists(Path.Combine(sd, "GUESS", "LONGFO~1")));
+					Assert.True(File.Exists(Path.Combine(sd, "GUESS", "KEEP.TXT")));
 				}
 			});
 		}
@@ -125,6 +154,11 @@ namespace DuinoExplorer.Tests {
 				output.Text = "";
 				send.PerformClick();
 				Helpers.WaitFor(() => output.Text == "{\"led\": 1}");
+
+				// a malformed address is shown, and Send can be pressed again
+				Helpers.Find<ComboBox>(editor).Single(c => c != method).Text = "127.0.0.1/JSON.TXT";
+				Assert.Equal(new[] { "an error occured:" }, Helpers.Dialogs(send.PerformClick));
+				Assert.True(send.Enabled);
 				editor.Close();
 			}
 		}

@@ -72,8 +72,14 @@ namespace DuinoClient
         {
         	string tmpName = name + (name.Last() != '/' ? "/" : null) + "newFold.tmp";
         	_continue = delegate(object obj) {
-        		UploadString(tmpName, "DELETE", "");
         		_continue = null;
+        		try {
+        			UploadString(tmpName, "DELETE", "");
+        		} catch(Exception e) {
+        			if(Exceptions != null)
+        				Exceptions(e);
+        			return;
+        		}
         		if(Result != null)
         			Result(name);
         	};
@@ -469,6 +475,7 @@ private bool _downloadFolder(object res)
             }
             catch(Exception e)
             {
+                ParamStack.Clear();
             	_continue = null;
                 if(Exceptions != null) 
                     Exceptions(e);

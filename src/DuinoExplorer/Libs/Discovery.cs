@@ -142,7 +142,7 @@ namespace MonoMobile.Dialogs.Remote.Discovery
 			catch (SocketException ex)
 			{
 				if (ex.ErrorCode != 995) //ERROR_OPERATION_ABORTED
-					throw;
+					_udpClient.BeginReceive(requestCallback, new UdpState { EndPoint = _receiveEndPoint, UdpClient = _udpClient });
 			}
 		}
 
