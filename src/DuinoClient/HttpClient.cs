@@ -17,7 +17,7 @@ namespace DuinoClient
         private class RemoteArgs
         {
             public string Source;
-            public string Destiny;
+            public string Destination;
             public List<FileSystemItem> Content;
             public List<FileSystemInfo> UpContent;
             public int Index;
@@ -25,7 +25,7 @@ namespace DuinoClient
             public RemoteArgs(string src, string dest, List<FileSystemItem> cont)
             {
                 Source = src;
-                Destiny = dest;
+                Destination = dest;
                 Content = cont;
                 Index = 0;
             }
@@ -33,7 +33,7 @@ namespace DuinoClient
             public RemoteArgs(string src, string dest, FileSystemInfo[] cont)
             {
                 Source = src;
-                Destiny = dest;
+                Destination = dest;
                 Index = 0;
                 UpContent = new List<FileSystemInfo>(cont);
             }
@@ -165,7 +165,7 @@ namespace DuinoClient
         protected virtual List<FileSystemItem> ToDirInfo(string cont)
         {
             int e = cont.IndexOf("<a href"), t;
-            List<FileSystemItem> remains = new List<FileSystemItem>();
+            List<FileSystemItem> items = new List<FileSystemItem>();
             
             for( ; e>0; e=cont.IndexOf("<a href", e+4))
             {
@@ -189,17 +189,17 @@ namespace DuinoClient
 	            			string date = type.Substring(0, u);
 	            			string size =  isDir ? null : (type.Substring(u+1) + " B");
 		            		
-		            		FileSystemItem remain = isDir
+		            		FileSystemItem item = isDir
 		            							? FileSystemItem.Directory(name, date)
 		            							: FileSystemItem.File(name, date, size);
 		            				
-		            		remains.Add(remain);
+		            		items.Add(item);
 	            		}
 	            	}
             	}
             }
 
-            return remains;
+            return items;
         }
         
         private bool IsDir(string path)
@@ -337,10 +337,10 @@ private bool _downloadFolder(object res)
     if(arg.IsDir && res is string)
     {
         List<FileSystemItem> dirInfo = ToDirInfo(res as string);
-        RemoteArgs newArg = new RemoteArgs(args.Source + arg.Name + '/', args.Destiny + arg.Name + Path.DirectorySeparatorChar, dirInfo);
+        RemoteArgs newArg = new RemoteArgs(args.Source + arg.Name + '/', args.Destination + arg.Name + Path.DirectorySeparatorChar, dirInfo);
             
-        if(!Directory.Exists(newArg.Destiny))
-            Directory.CreateDirectory(newArg.Destiny);
+        if(!Directory.Exists(newArg.Destination))
+            Directory.CreateDirectory(newArg.Destination);
         
         args.Index++;
         ParamStack.Add(newArg);
@@ -349,7 +349,7 @@ private bool _downloadFolder(object res)
     }
     else if(res is byte[])
     {
-        File.WriteAllBytes(args.Destiny + arg.Name, res as byte[]);
+        File.WriteAllBytes(args.Destination + arg.Name, res as byte[]);
         args.Index++;
         
         return _downloadFolder(null);
@@ -440,12 +440,12 @@ private bool _downloadFolder(object res)
                 {
                     if(res == null)
                     {
-                        UploadDataAsync(new Uri(args.Destiny + "/TMPFILE.TXT"), "PUT", new byte[0], args.Destiny);
+                        UploadDataAsync(new Uri(args.Destination + "/TMPFILE.TXT"), "PUT", new byte[0], args.Destination);
                     }
                     else
                     {
                         ParamStack.Remove(args);
-                        UploadStringAsync(new Uri(args.Destiny + "/TMPFILE.TXT"), "DELETE", "");
+                        UploadStringAsync(new Uri(args.Destination + "/TMPFILE.TXT"), "DELETE", "");
                     }
                     return true;
                 }
@@ -459,7 +459,7 @@ private bool _downloadFolder(object res)
             try
             {
                 var arg = args.UpContent[args.Index++];
-                string dest = args.Destiny + arg.Name;
+                string dest = args.Destination + arg.Name;
 
                 if(arg is DirectoryInfo)
                 {

@@ -134,16 +134,16 @@ namespace DuinoClient
             }
         }
 
-        private void AppendServer(string s1, string s2)
+        private void AppendServer(string description, string url)
         {
             foreach (ListViewItem item in listView.Items)
             {
                 var sub = item.SubItems;
-                if (sub[0].Text == s1 && sub[1].Text == s2)
+                if (sub[0].Text == description && sub[1].Text == url)
                     return;
             }
 
-            ListViewItem lvitem = new ListViewItem(new string[] { s1, s2 });
+            ListViewItem lvitem = new ListViewItem(new string[] { description, url });
             listView.Items.Add(lvitem);
             if (listView.SelectedIndices.Count == 0)
             {

@@ -113,18 +113,18 @@ namespace DuinoClient
 
             //ImageList for Large and SmallImageLists
             ImageList img = new ImageList();
-            ImageList lvSmallImg = new ImageList();
+            ImageList lvLargeImg = new ImageList();
 
             Bitmap bm = (Bitmap)resources.GetObject("file");
             img.Images.Add(bm);
-            lvSmallImg.Images.Add((Bitmap)bm);
+            lvLargeImg.Images.Add((Bitmap)bm);
 
             bm = (Bitmap)resources.GetObject("dir");
             img.Images.Add(bm);
-            lvSmallImg.Images.Add((Bitmap)bm);
+            lvLargeImg.Images.Add((Bitmap)bm);
 
-            lvSmallImg.ImageSize = new Size(50, 50);
-            listView.LargeImageList = lvSmallImg;
+            lvLargeImg.ImageSize = new Size(50, 50);
+            listView.LargeImageList = lvLargeImg;
             listView.SmallImageList = img;
 
             listView.AfterLabelEdit += listView_AfterLabelEdit;

@@ -134,7 +134,7 @@ namespace DuinoClient {
 						} else {
 							DirectoryInfo folder = new DirectoryInfo(name);
 							if (folder.Exists) {
-								CoppyFolderTo(folder, path);
+								CopyFolderTo(folder, path);
 								list.Add(FileSystemItem.FromFSInfo(folder));
 							} else {
 								Console.WriteLine("not found: " + name);
@@ -224,7 +224,7 @@ namespace DuinoClient {
 				return null;
 		}
 
-		private void CoppyFolderTo(DirectoryInfo folder, string path) {
+		private void CopyFolderTo(DirectoryInfo folder, string path) {
 			path = Path.Combine(path, folder.Name);
 			try {
 				if (!Directory.Exists(path))
@@ -235,7 +235,7 @@ namespace DuinoClient {
 				}
 				DirectoryInfo[] subdirs = folder.GetDirectories();
 				foreach (DirectoryInfo subdir in subdirs) {
-					CoppyFolderTo(subdir, path);
+					CopyFolderTo(subdir, path);
 				}
 			} catch (Exception e) {
 				EmitException(e);
