@@ -173,7 +173,7 @@ namespace DuinoClient
             	string type = e > t ? cont.Substring(t, e-t).Trim() : null;
             	if(!string.IsNullOrEmpty(type))
             	{
-	            	t = cont.IndexOf('>', e+(7))+1;
+	            	t = cont.IndexOf('>', e+7)+1;
 	            	e = cont.IndexOf('<', t);
 	            	
 	            	string name = e > t ? cont.Substring(t, e-t) : null;

@@ -117,11 +117,11 @@ namespace DuinoClient
 
             Bitmap bm = (Bitmap)resources.GetObject("file");
             img.Images.Add(bm);
-            lvLargeImg.Images.Add((Bitmap)bm);
+            lvLargeImg.Images.Add(bm);
 
             bm = (Bitmap)resources.GetObject("dir");
             img.Images.Add(bm);
-            lvLargeImg.Images.Add((Bitmap)bm);
+            lvLargeImg.Images.Add(bm);
 
             lvLargeImg.ImageSize = new Size(50, 50);
             listView.LargeImageList = lvLargeImg;
@@ -187,8 +187,7 @@ namespace DuinoClient
             //pathInput
             pathSelect = new ComboBox();
             pathSelect.Dock = System.Windows.Forms.DockStyle.Fill;
-            var h = reader.ReadHistory();
-            pathSelect.Items.AddRange(h ?? FSReader.DefaultPathes);
+            pathSelect.Items.AddRange(reader.ReadHistory() ?? FSReader.DefaultPathes);
             pathSelect.Font = new System.Drawing.Font(pathSelect.Font.FontFamily, 12F);
             pathSelect.KeyDown += new System.Windows.Forms.KeyEventHandler(this.pathSelect_KeyDown);
             pathSelect.KeyPress += new System.Windows.Forms.KeyPressEventHandler(this.pathSelect_KeyPress);
@@ -204,7 +203,7 @@ namespace DuinoClient
             reDo.Click += new System.EventHandler(this.redo_Click);
 
             //stop-Button
-            stop = new Button(); ;
+            stop = new Button();
             stop.Image = (Bitmap)resources.GetObject("stop");
             stop.Click += stop_Click;
             stop.Enabled = false;
@@ -448,9 +447,7 @@ namespace DuinoClient
 
         private void menu_view_ItemClicked(object sender, ToolStripItemClickedEventArgs e)
         {
-            string s = e.ClickedItem.Text;
-
-            switch (s)
+            switch (e.ClickedItem.Text)
             {
                 case "Tile":
                     listView.View = View.Tile;
@@ -509,7 +506,7 @@ namespace DuinoClient
                     {
                         System.Diagnostics.Process.Start(path);
                     }
-                    catch (Exception) { /* this is no error */ };
+                    catch (Exception) { /* this is no error */ }
                 }
             }
         }
@@ -734,7 +731,6 @@ namespace DuinoClient
                 else
                 {
                     var fn = treeView.SelectedNode.FullPath + treeView.PathSeparator + _newName;
-                    ;
                     reader.Result = RenameResultHandle;
                     reader.InsertNewFolder(fn);
                 }

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using System.Collections.Specialized;
-using DuinoClient;
 using System.Linq;
 
 namespace DuinoClient {
@@ -199,8 +198,7 @@ namespace DuinoClient {
 						fi.MoveTo(Path.Combine(fi.DirectoryName, newName));
 					} else {
 						DirectoryInfo di = new DirectoryInfo(fullName);
-						DirectoryInfo pa = di.Parent;
-						di.MoveTo(Path.Combine(pa.FullName, newName));
+						di.MoveTo(Path.Combine(di.Parent.FullName, newName));
 					}
 					EmitResult(newName);
 				}
